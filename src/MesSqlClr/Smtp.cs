@@ -62,7 +62,7 @@ namespace MesSqlClr
                     throw new ApplicationException("接続に失敗しました。");
                 }
 
-                this.SendData("EHLO\r\n");
+                this.SendData("EHLO " + System.Net.Dns.GetHostName() + "\r\n");
                 this.ReceiveData();
                 if (!_recMsg.StartsWith("250"))
                 {

@@ -2789,7 +2789,7 @@ public static void ProcLimitControl(string TagName, double TagValue, out int Sta
 	if (EMailEnabled && Status == 1)
 	{
 
-		command.CommandText = "SELECT SMTPServer, SMTPPort, SMTPAuth, SMTPUserName, CONVERT(nvarchar, DecryptByPassPhrase('PASSPHRASE_PLACEHOLDER', CodedSMTPPassWord)) AS SMTPPassword, MailFrom FROM C_CommonInfo WHERE ID = (SELECT MIN(ID) FROM C_CommonInfo)";
+		command.CommandText = "SELECT SMTPServer, SMTPPort, SMTPAuth, SMTPUserName, CONVERT(nvarchar, DecryptByPassPhrase('ENCRYPTION_PASSPHRASE_PLACEHOLDER', CodedSMTPPassWord)) AS SMTPPassword, MailFrom FROM C_CommonInfo WHERE ID = (SELECT MIN(ID) FROM C_CommonInfo)";
 		string SMTPServer, UserName, Password, MailFrom;
 		int SMTPPort;
 		Boolean SMTPAuth;
