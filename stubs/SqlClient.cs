@@ -118,8 +118,8 @@ namespace System.Data.SqlClient
 			Value = value;
 		}
 
-		public string ParameterName { get; set; }
-		public object Value { get; set; }
+		public string ParameterName { get; private set; }
+		public object Value { get; private set; }
 	}
 
 	public class SqlParameterCollection : List<SqlParameter>

@@ -7,7 +7,6 @@ namespace Microsoft.SqlServer.Server
 	[AttributeUsage(AttributeTargets.Method)]
 	public class SqlProcedureAttribute : Attribute
 	{
-		public string Name { get; set; }
 	}
 
 	[AttributeUsage(AttributeTargets.Method)]
