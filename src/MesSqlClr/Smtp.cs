@@ -115,6 +115,10 @@ namespace MesSqlClr
 
                 //サーバーからの応答受信
                 this.ReceiveData();
+                if (!_recMsg.StartsWith("250"))
+                {
+                    throw new ApplicationException(_recMsg);
+                }
 
                 //終了の通知
                 this.SendData("QUIT\r\n");

@@ -14,13 +14,11 @@ public class Triggers
         SqlCommand cmd = new SqlCommand("SELECT c.ID FROM C_CommonInfo c, inserted i WHERE c.ID = i.ID", cn);
         object objID = cmd.ExecuteScalar();
 
-        if (objID is System.DBNull) return;
-        int intID = (int)objID;
+        if (objID == null || objID is System.DBNull) return;
 
         //暗号化処理
         cmd.CommandText = "UPDATE C_CommonInfo SET InputSMTPPassWord = NULL, CodedSMTPPassWord = EncryptByPassPhrase('ENCRYPTION_PASSPHRASE_PLACEHOLDER', InputSMTPPassWord) ";
-        cmd.CommandText += "WHERE InputSMTPPassWord IS NOT NULL AND ID = @ID";
-        cmd.Parameters.AddWithValue("@ID", intID);
+        cmd.CommandText += "WHERE InputSMTPPassWord IS NOT NULL AND ID IN (SELECT ID FROM inserted)";
         cmd.ExecuteNonQuery();
     }
 };

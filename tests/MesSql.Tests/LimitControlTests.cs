@@ -34,18 +34,23 @@ namespace MesSql.Tests
 		}
 
 		[Fact]
-		public void TriggerEncryptsTheInsertedAndUpdatedPassword()
+		public void TriggerEncryptsThePasswordOfEveryInsertedAndUpdatedRow()
 		{
 			Db.Sql("DELETE FROM C_CommonInfo; INSERT C_CommonInfo (SMTPServer, SMTPPort, SMTPAuth, SMTPUserName, InputSMTPPassWord, MailFrom) " +
-				"VALUES ('localhost', 25, 1, 'mes', 'first', 'mes@example.com')");
-			object[] row = Db.Sql("SELECT InputSMTPPassWord, CodedSMTPPassWord FROM C_CommonInfo")[0];
-			Assert.Equal(DBNull.Value, row[0]);
-			byte[] first = Assert.IsType<byte[]>(row[1]);
+				"VALUES ('localhost', 25, 1, 'mes', 'first', 'mes@example.com'), ('localhost', 25, 1, 'mes', 'first', 'mes@example.com')");
+			List<object[]> rows = Db.Sql("SELECT InputSMTPPassWord, CodedSMTPPassWord FROM C_CommonInfo");
+			Assert.Equal(2, rows.Count);
+			Assert.All(rows, row => Assert.Equal(DBNull.Value, row[0]));
+			byte[] first = Assert.IsType<byte[]>(rows[1][1]);
 
 			Db.Sql("UPDATE C_CommonInfo SET InputSMTPPassWord = 'second'");
-			row = Db.Sql("SELECT InputSMTPPassWord, CodedSMTPPassWord FROM C_CommonInfo")[0];
-			Assert.Equal(DBNull.Value, row[0]);
-			Assert.NotEqual(first, Assert.IsType<byte[]>(row[1]));
+			rows = Db.Sql("SELECT InputSMTPPassWord, CodedSMTPPassWord FROM C_CommonInfo");
+			Assert.All(rows, row => Assert.Equal(DBNull.Value, row[0]));
+			Assert.NotEqual(first, Assert.IsType<byte[]>(rows[1][1]));
+
+			// SQL Server はどの行も変えない文でもトリガーを起動する
+			Db.Sql("UPDATE C_CommonInfo SET SMTPPort = 587 WHERE ID = -1");
+			Triggers.C_CommonInfo_insert_update();
 		}
 
 		[Fact]
@@ -95,12 +100,17 @@ namespace MesSql.Tests
 		}
 
 		[Fact]
-		public void SmtpThrowsOnAGreetingOtherThan220()
+		public void SmtpThrowsOnARefusedGreetingOrMessage()
 		{
 			using (SmtpPeer peer = new SmtpPeer(1, greeting: "554 No SMTP service here"))
 			{
 				MesSqlClr.Smtp smtp = new MesSqlClr.Smtp { SmtpServer = "127.0.0.1", SmtpPort = peer.Port };
 				Assert.Throws<ApplicationException>(() => smtp.Send(new MesSqlClr.SmtpMailMessage()));
+			}
+			using (SmtpPeer peer = new SmtpPeer(1, dataReply: "554 5.7.1 Message rejected"))
+			{
+				MesSqlClr.Smtp smtp = new MesSqlClr.Smtp { SmtpServer = "127.0.0.1", SmtpPort = peer.Port };
+				Assert.Throws<ApplicationException>(() => smtp.Send(new MesSqlClr.SmtpMailMessage { From = "mes@example.com", To = "a@example.com", Subject = "s", Body = "b" }));
 			}
 		}
 	}

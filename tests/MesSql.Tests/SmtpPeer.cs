@@ -22,13 +22,13 @@ namespace MesSql.Tests
 			Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
 		}
 
-		public SmtpPeer(int connections, string greeting = "220 localhost ESMTP", string authReply = "334 ")
+		public SmtpPeer(int connections, string greeting = "220 localhost ESMTP", string authReply = "334 ", string dataReply = "250 OK queued")
 		{
 			listener.Start();
 			Task.Run(() =>
 			{
 				for (int i = 0; i < connections; i++)
-					Serve(listener.AcceptTcpClient(), greeting, authReply);
+					Serve(listener.AcceptTcpClient(), greeting, authReply, dataReply);
 			});
 		}
 
@@ -37,7 +37,7 @@ namespace MesSql.Tests
 			get { return ((IPEndPoint)listener.LocalEndpoint).Port; }
 		}
 
-		private void Serve(TcpClient client, string greeting, string authReply)
+		private void Serve(TcpClient client, string greeting, string authReply, string dataReply)
 		{
 			using (client)
 			{
@@ -67,7 +67,7 @@ namespace MesSql.Tests
 						while ((line = reader.ReadLine()) != ".")
 							mail.Append(line).Append('\n');
 						Mails.Add(mail.ToString());
-						writer.WriteLine("250 OK queued");
+						writer.WriteLine(dataReply);
 					}
 					else if (line == "QUIT")
 					{

@@ -55,7 +55,7 @@ namespace MesSql.Tests
 			Assert.Equal((1, 2.0, "Run"), Int("MODE", "16Bit(Signed)", 2));
 			Assert.Equal((1, 3.0, "Alarm"), Int("MODEQ", "16Bit(Signed)", 3));
 			Assert.Equal((0, 25.0, ""), Double("FLOW", "Double", 1000));
-			Assert.Equal((1, 0.0, "ON"), Double("PUMP", "Double", 1));
+			Assert.Equal((1, 1.0, "ON"), Double("PUMP", "Double", 1));
 			Assert.Equal((1, 1.0, "Stop"), Double("MODE", "Double", 1));
 		}
 

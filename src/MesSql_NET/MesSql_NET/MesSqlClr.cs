@@ -1190,9 +1190,15 @@ public static void ProcDoubleToTagValue(string TagName, string DataType, double 
 			return;
 
 		if (RawValue == 0)
+		{
+			TagValue = 0;
 			TagString = OffChar;
+		}
 		else
+		{
+			TagValue = 1;
 			TagString = OnChar;
+		}
 
 		Status = 1;
 	}
