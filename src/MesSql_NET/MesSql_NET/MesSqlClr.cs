@@ -26,7 +26,7 @@ public static void ProcAchievementRate(string TagName, double TagValue, out int 
 	SqlCommand command = new SqlCommand("SELECT Method, Query " +
 		"FROM T_PlanValueQuery WHERE TagName = @TagName", connection);
 	command.Parameters.Add(new SqlParameter("@TagName", TagName));
-	Boolean flag = false;
+	Boolean found = false;
 
 	SqlDataReader reader;
 	try
@@ -45,7 +45,7 @@ public static void ProcAchievementRate(string TagName, double TagValue, out int 
 		{
 			Method = (string)reader["Method"];
 			Query = (string)reader["Query"];
-			flag = true;
+			found = true;
 		}
 	}
 	catch
@@ -57,7 +57,7 @@ public static void ProcAchievementRate(string TagName, double TagValue, out int 
 
 	reader.Close();
 
-	if (!flag)
+	if (!found)
 	{
 		Status = -2;
 		return;
@@ -199,43 +199,43 @@ public static void ProcCfAlarmSave(string ActionID, string StationName, int Bloc
 
 	for (int i = 0; i < recordCount; i++)
 	{
-		string[] array1;
-		array1 = StoredProcedures.SplitCSVString((string)lines[i + 3] + ",");
-		if (array1[1].Length > 0)
+		string[] fields;
+		fields = StoredProcedures.SplitCSVString((string)lines[i + 3] + ",");
+		if (fields[1].Length > 0)
 		{
-			datetime[i] = TortaTia.DateTimeParser.Parse(dateFormat, array1[0] + "-" + array1[1]);
+			datetime[i] = TortaTia.DateTimeParser.Parse(dateFormat, fields[0] + "-" + fields[1]);
 			if (Thread.CurrentThread.CurrentCulture.Name == "ja-JP")
 				kind[i] = "発生";
 			else
 				kind[i] = "Triger";
 		}
-		else if (array1[3].Length > 0)
+		else if (fields[3].Length > 0)
 		{
-			datetime[i] = TortaTia.DateTimeParser.Parse(dateFormat, array1[0] + "-" + array1[3]);
+			datetime[i] = TortaTia.DateTimeParser.Parse(dateFormat, fields[0] + "-" + fields[3]);
 			if (Thread.CurrentThread.CurrentCulture.Name == "ja-JP")
 				kind[i] = "確認";
 			else
 				kind[i] = "Acknowledge";
 		}
-		else if (array1[4].Length > 0)
+		else if (fields[4].Length > 0)
 		{
-			datetime[i] = TortaTia.DateTimeParser.Parse(dateFormat, array1[0] + "-" + array1[4]);
+			datetime[i] = TortaTia.DateTimeParser.Parse(dateFormat, fields[0] + "-" + fields[4]);
 			if (Thread.CurrentThread.CurrentCulture.Name == "ja-JP")
 				kind[i] = "復旧";
 			else
 				kind[i] = "Recovery";
 		}
 
-		message[i] = array1[2];
+		message[i] = fields[2];
 
-		if (array1.Length > 5)
+		if (fields.Length > 5)
 		{
-			count[i] = int.Parse(array1[5]);
+			count[i] = int.Parse(fields[5]);
 			int j, j2;
-			j = array1[6].IndexOf(':');
-			j2 = array1[6].IndexOf(':', j + 1);
-			totaltime[i] = long.Parse(array1[6].Substring(0, j)) * 3600 + long.Parse(array1[6].Substring(j + 1, j2 - j - 1)) * 60 + long.Parse(array1[6].Substring(j2 + 1));
-			level[i] = int.Parse(array1[7]);
+			j = fields[6].IndexOf(':');
+			j2 = fields[6].IndexOf(':', j + 1);
+			totaltime[i] = long.Parse(fields[6].Substring(0, j)) * 3600 + long.Parse(fields[6].Substring(j + 1, j2 - j - 1)) * 60 + long.Parse(fields[6].Substring(j2 + 1));
+			level[i] = int.Parse(fields[7]);
 		}
 	}
 
@@ -683,25 +683,25 @@ private static string[] SplitCSVString(string str)
 		throw new System.ArgumentNullException("str");
 
 	int i = 0;
-	int num2 = str.Length;
-	int num3 = 0;
+	int length = str.Length;
+	int start = 0;
 	char ch = '\0';
-	bool flag = false;
+	bool inQuotes = false;
 	ArrayList list = new ArrayList();
-	while (i < num2)
+	while (i < length)
 	{
 		ch = str[i];
-		if ((!flag) && (ch == ','))
+		if ((!inQuotes) && (ch == ','))
 		{
-			string s = str.Substring(num3, i - num3);
+			string s = str.Substring(start, i - start);
 			if(s.StartsWith("\"") && s.EndsWith("\""))
 				s = s.Substring(1, s.Length - 2);
 			list.Add(s);
-			num3 = i + 1;
+			start = i + 1;
 		}
 		else if (ch == '"')
 		{
-			flag = !flag;
+			inQuotes = !inQuotes;
 		}
 		i++;
 	}
@@ -2557,23 +2557,23 @@ private static int RawValueToString(SqlConnection connection, double MaskedValue
 		return -1;
 	}
 
-	bool flag;
+	bool found;
 	if (index < 1)
 	{
-		flag = false;
+		found = false;
 	}
 	else
 	{
-		flag = true;
+		found = true;
 	}
 
 	for (int i = 1; i <= index; i++)
 	{
 		if (!reader.Read())
-			flag = false;
+			found = false;
 	}
 
-	if (flag)
+	if (found)
 	{
 		TagString = (string)reader[0];
 		iRet = 0;
@@ -2593,17 +2593,17 @@ private static int QueryToString(SqlConnection connection, string QueryString, d
 	SqlCommand command = new SqlCommand(QueryString, connection);
 	command.Parameters.Add(new SqlParameter("@VALUE", MaskedValue));
 	TagString = "";
-	bool flag;
+	bool succeeded;
 	try
 	{
 		TagString = command.ExecuteScalar().ToString();
-		flag = true;
+		succeeded = true;
 	}
 	catch
 	{
-		flag = false;
+		succeeded = false;
 	}
-	if(flag)
+	if(succeeded)
 	{
 		return 0;
 	}
@@ -2847,10 +2847,10 @@ public static void ProcLimitControl(string TagName, double TagValue, out int Sta
 		}
 
 		string EMailAddress;
-		Boolean f = false;
+		Boolean addressFound = false;
 		while (reader.Read())
 		{
-			f = true;
+			addressFound = true;
 			EMailAddress = (string)reader["Address"];
 			message.To = EMailAddress;
 			try
@@ -2863,7 +2863,7 @@ public static void ProcLimitControl(string TagName, double TagValue, out int Sta
 			}
 		}
 		reader.Close();
-		if (!f)
+		if (!addressFound)
 			Status = -2;
 	}
 }
@@ -2938,43 +2938,43 @@ public static void ProcSramAlarmSave(string ActionID, string StationName, int Bl
 	format[1] = "yyyy/MM/dd HH:mm:ss";
 	for (int i = 0; i < recordCount; i++)
 	{
-		string[] array1;
-		array1 = StoredProcedures.SplitCSVString((string)lines[i + 3] + ",");
-		if (array1[1].Length > 0)
+		string[] fields;
+		fields = StoredProcedures.SplitCSVString((string)lines[i + 3] + ",");
+		if (fields[1].Length > 0)
 		{
-			datetime[i] = DateTime.ParseExact("20" + array1[0] + " " + array1[1], format, ifp, DateTimeStyles.None);
+			datetime[i] = DateTime.ParseExact("20" + fields[0] + " " + fields[1], format, ifp, DateTimeStyles.None);
 			if (Thread.CurrentThread.CurrentCulture.Name == "ja-JP")
 				kind[i] = "発生";
 			else
 				kind[i] = "Triger";
 		}
-		else if (array1[3].Length > 0)
+		else if (fields[3].Length > 0)
 		{
-			datetime[i] = DateTime.ParseExact("20" + array1[0] + " " + array1[3], format, ifp, DateTimeStyles.None);
+			datetime[i] = DateTime.ParseExact("20" + fields[0] + " " + fields[3], format, ifp, DateTimeStyles.None);
 			if (Thread.CurrentThread.CurrentCulture.Name == "ja-JP")
 				kind[i] = "確認";
 			else
 				kind[i] = "Acknowledge";
 		}
-		else if (array1[4].Length > 0)
+		else if (fields[4].Length > 0)
 		{
-			datetime[i] = DateTime.ParseExact("20" + array1[0] + " " + array1[4], format, ifp, DateTimeStyles.None);
+			datetime[i] = DateTime.ParseExact("20" + fields[0] + " " + fields[4], format, ifp, DateTimeStyles.None);
 			if (Thread.CurrentThread.CurrentCulture.Name == "ja-JP")
 				kind[i] = "復旧";
 			else
 				kind[i] = "Recovery";
 		}
 
-		message[i] = array1[2];
+		message[i] = fields[2];
 
-		if (array1.Length > 5)
+		if (fields.Length > 5)
 		{
-			count[i] = int.Parse(array1[5]);
+			count[i] = int.Parse(fields[5]);
 			int j, j2;
-			j = array1[6].IndexOf(':');
-			j2 = array1[6].IndexOf(':', j + 1);
-			totaltime[i] = long.Parse(array1[6].Substring(0, j)) * 3600 + long.Parse(array1[6].Substring(j + 1, j2 - j - 1)) * 60 + long.Parse(array1[6].Substring(j2 + 1));
-			level[i] = int.Parse(array1[7]);
+			j = fields[6].IndexOf(':');
+			j2 = fields[6].IndexOf(':', j + 1);
+			totaltime[i] = long.Parse(fields[6].Substring(0, j)) * 3600 + long.Parse(fields[6].Substring(j + 1, j2 - j - 1)) * 60 + long.Parse(fields[6].Substring(j2 + 1));
+			level[i] = int.Parse(fields[7]);
 		}
 	}
 
