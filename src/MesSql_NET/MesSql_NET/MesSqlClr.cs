@@ -2031,7 +2031,7 @@ private static int InputRangeCheck(string DataType, string SignalIO, double InRL
 			switch (SignalIO)
 			{
 				case "None":
-					if (InRL < -2147483648D || InRH > 2147483647D || InRL >= InRH)
+					if (InRL < int.MinValue || InRH > int.MaxValue || InRL >= InRH)
 					{
 						iRet = -1;
 						break;
@@ -2042,7 +2042,7 @@ private static int InputRangeCheck(string DataType, string SignalIO, double InRL
 					}
 
 				case "Lin":
-					if (InRL < -2147483648D || InRH > 2147483647D || InRL >= InRH)
+					if (InRL < int.MinValue || InRH > int.MaxValue || InRL >= InRH)
 					{
 						iRet = -1;
 						break;
@@ -2053,7 +2053,7 @@ private static int InputRangeCheck(string DataType, string SignalIO, double InRL
 					}
 
 				case "SQRT":
-					if (InRL < -2147483648D || InRH > 2147483647D || InRL >= InRH)
+					if (InRL < int.MinValue || InRH > int.MaxValue || InRL >= InRH)
 					{
 						iRet = -1;
 						break;
@@ -2246,7 +2246,7 @@ private static int InputRangeCheck(string DataType, string SignalIO, double InRL
 
 				default:
 
-					if (InRL < -3.4028234663852886E+38D || InRH > 3.4028234663852886E+38D || InRL >= InRH)
+					if (InRL < float.MinValue || InRH > float.MaxValue || InRL >= InRH)
 					{
 						iRet = -1;
 						break;
