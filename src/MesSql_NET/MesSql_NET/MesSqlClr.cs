@@ -70,7 +70,7 @@ public static void ProcAchievementRate(string TagName, double TagValue, out int 
 		{
 			int i;
 			i = Query.IndexOf(".");
-			TableName = Query.Substring(0, i); ;
+			TableName = Query.Substring(0, i);
 			FieldName = Query.Substring(i + 1);
 		}
 		catch
@@ -824,13 +824,13 @@ public static void ProcIntToTagValue(string TagName, string DataType, int RawVal
 					}
 					else
 					{
-						TagValue = MaskedValue; ;
+						TagValue = MaskedValue;
 						Status = -3;
 					}
 					break;
 
 				default:
-					TagValue = MaskedValue; ;
+					TagValue = MaskedValue;
 					Status = -2;
 					break;
 			}
@@ -1073,13 +1073,13 @@ public static void ProcDoubleToTagValue(string TagName, string DataType, double 
 					}
 					else
 					{
-						TagValue = RawValue; ;
+						TagValue = RawValue;
 						Status = -3;
 					}
 					break;
 
 				default:
-					TagValue = RawValue; ;
+					TagValue = RawValue;
 					Status = -2;
 					break;
 			}
